@@ -10,6 +10,8 @@ public sealed class Launcher : Form {
   private const string Home = "https://belvilio.example/";
   private readonly WebView2 web = new WebView2();
   private readonly Label status = new Label();
+  private readonly LauncherNavigationState navigation = new LauncherNavigationState();
+  private readonly LauncherLoadingPanel loading;
   private readonly bool smoke;
   private readonly string report;
 
@@ -52,6 +54,12 @@ public sealed class Launcher : Form {
 
     web.Dock = DockStyle.Fill;
     web.DefaultBackgroundColor = BackColor;
+    // The overlay's retry abandons the navigation it waited for and loads the page again.
+    loading = new LauncherLoadingPanel("BelviLio", delegate {
+      navigation.CancelActive();
+      if (web.CoreWebView2 != null) web.Reload();
+    });
+    Controls.Add(loading);
     Controls.Add(web);
     Controls.Add(bar);
     // Initialization runs after the form is shown so the WebView2 control has a window handle.
@@ -95,14 +103,16 @@ public sealed class Launcher : Form {
         e.State = CoreWebView2PermissionState.Deny;
       };
       web.CoreWebView2.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) {
+        navigation.Begin(e.NavigationId);
         Uri uri;
         // Anything not parseable as an absolute https URI is cancelled outright and never handed
         // to the shell.
         bool secure = Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) && uri.Scheme == "https";
-        if (!secure) { e.Cancel = true; return; }
+        if (!secure) { e.Cancel = true; navigation.Cancel(e.NavigationId); return; }
         // Https links to other hosts leave the embedded view and open in the default browser; only
         // the store host stays inside.
-        if (uri.Host != "belvilio.example") { e.Cancel = true; OpenExternal(uri.AbsoluteUri); }
+        if (uri.Host != "belvilio.example") { e.Cancel = true; navigation.Cancel(e.NavigationId); OpenExternal(uri.AbsoluteUri); return; }
+        loading.ShowLoading();
       };
       web.CoreWebView2.NewWindowRequested += delegate(object sender, CoreWebView2NewWindowRequestedEventArgs e) {
         // Marking the request handled stops WebView2 from opening its own popup window; non-https
@@ -112,6 +122,10 @@ public sealed class Launcher : Form {
         if (Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) && uri.Scheme == "https") OpenExternal(uri.AbsoluteUri);
       };
       web.CoreWebView2.NavigationCompleted += async delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) {
+        // Completions of cancelled or replaced navigations are ignored.
+        if (!navigation.Finish(e.NavigationId)) return;
+        if (e.IsSuccess) loading.Complete();
+        else loading.ShowFailure("Não foi possível carregar a página. Confira sua conexão e tente novamente.");
         status.Text = e.IsSuccess ? "Online · v0.1.0" : "Sem conexão · tente Atualizar";
         if (smoke) {
           // Waits three seconds after navigation so page scripts can create their canvases before
@@ -130,6 +144,7 @@ public sealed class Launcher : Form {
       Navigate(smoke && args.Length > 2 ? "jogos/banana-rush/" : "#biblioteca");
     } catch (Exception ex) {
       status.Text = "Não foi possível iniciar";
+      loading.ShowFailure("Não foi possível iniciar o navegador integrado.");
       // In self-test mode a startup failure is written to the report and the window closes instead
       // of prompting.
       if (smoke) { File.WriteAllText(report, "ERROR: " + ex.Message); Close(); return; }
@@ -142,6 +157,8 @@ public sealed class Launcher : Form {
   public static void Main(string[] args) {
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
-    Application.Run(new Launcher(args));
+    var application = new LauncherApplication();
+    application.ShowWindow(new Launcher(args));
+    Application.Run(application);
   }
 }
