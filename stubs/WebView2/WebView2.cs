@@ -56,11 +56,12 @@ namespace Microsoft.Web.WebView2.Core {
     static readonly HttpClient client = new HttpClient();
     readonly Control view;
     ulong lastId;
-    internal string Address, Shown;
+    internal string Shown;
 
     internal CoreWebView2(Control view) { this.view = view; }
 
     public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
+    public string Source { get; private set; }
     public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
     public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
@@ -71,7 +72,7 @@ namespace Microsoft.Web.WebView2.Core {
       if (NavigationStarting != null) NavigationStarting(this, starting);
       bool ok = false;
       if (!starting.Cancel) {
-        Address = uri;
+        Source = uri;
         Show("Carregando " + uri);
         try {
           var target = new Uri(uri);
@@ -112,7 +113,7 @@ namespace Microsoft.Web.WebView2.WinForms {
     }
 
     public void Reload() {
-      if (CoreWebView2.Address != null) CoreWebView2.Navigate(CoreWebView2.Address);
+      if (CoreWebView2.Source != null) CoreWebView2.Navigate(CoreWebView2.Source);
     }
 
     protected override void OnPaint(PaintEventArgs e) {
