@@ -58,7 +58,7 @@ public class LauncherTests {
       Assert.Equal(new[] { "http://belvilio.example/", "https://outro.example/" }, cancelled);
       Assert.Equal("Online · v0.1.0", run.Status);
       Assert.False(run.Do(() => run.Loading.Visible));
-      Assert.Equal(1, server.Requests.Count);
+      Assert.Single(server.Requests);
     }
   }
 
