@@ -1,8 +1,9 @@
-// Test helpers: a page server on 127.0.0.1 for the WebView2 stand-in, and the launcher started by
-// its own Main on the one UI thread that Mono's Windows Forms serves.
+// Test helpers: a page server on 127.0.0.1 for the WebView2 stand-in, the launcher started by its
+// own Main on the one UI thread that Mono's Windows Forms serves, and the launcher program run whole.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -76,6 +77,18 @@ sealed class LauncherRun : IDisposable {
     Main = Ui.Start(() => Launcher.Main(args));
     Wait(() => Application.OpenForms.OfType<Launcher>().Any(f => f.IsHandleCreated) || Main.IsCompleted);
     Form = Application.OpenForms.OfType<Launcher>().FirstOrDefault();
+  }
+
+  // Runs the launcher program itself in a process of its own and says whether it ended by itself.
+  public static bool Program(PageServer server, string dataHome, params string[] args) {
+    var start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Launcher).Assembly.CodeBase).LocalPath + "\" " + string.Join(" ", args)) { UseShellExecute = false };
+    start.EnvironmentVariables["WEBVIEW2_STANDIN_SERVER"] = server.Url;
+    if (dataHome != null) start.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+    using (var process = Process.Start(start)) {
+      if (process.WaitForExit(20000)) return true;
+      process.Kill();
+      return false;
+    }
   }
 
   public static void Wait(Func<bool> condition) {

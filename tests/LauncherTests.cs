@@ -85,10 +85,10 @@ public class LauncherTests {
 
   [Fact]
   public void SelfTestWritesItsReportAndCloses() {
-    string report = Path.GetTempFileName();
+    string report = Path.GetTempFileName(), data = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     using (var server = new PageServer("/jogos/banana-rush/")) {
-      var run = new LauncherRun(server, "--self-test", report, "jogo");
-      Assert.True(run.Main.Wait(15000));
+      Assert.True(LauncherRun.Program(server, data, "--self-test", report, "jogo"));
+      Assert.True(Directory.Exists(Path.Combine(data, "BelviLio", "SmokeProfile")));
       Assert.Equal("{\"navigationSuccess\":true,\"title\":null,\"canvas\":null,\"runtime\":\"WebView2 stand-in 1.0\"}", File.ReadAllText(report));
     }
   }
@@ -98,16 +98,9 @@ public class LauncherTests {
     string report = Path.GetTempFileName(), data = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     Directory.CreateDirectory(data);
     File.WriteAllText(Path.Combine(data, "BelviLio"), "");
-    string before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-    try {
-      using (var server = new PageServer("/")) {
-        var run = new LauncherRun(server, "--self-test", report);
-        Assert.True(run.Main.Wait(15000));
-        Assert.StartsWith("ERROR: ", File.ReadAllText(report));
-      }
-    } finally {
-      Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+    using (var server = new PageServer("/")) {
+      Assert.True(LauncherRun.Program(server, data, "--self-test", report));
+      Assert.StartsWith("ERROR: ", File.ReadAllText(report));
     }
   }
 
