@@ -62,8 +62,11 @@ namespace Microsoft.Web.WebView2.Core {
 
     public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
     public string Source { get; private set; }
+    // Only a page raises these, and the stand-in loads none.
+#pragma warning disable 67
     public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+#pragma warning restore 67
     public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 
