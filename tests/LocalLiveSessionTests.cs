@@ -183,12 +183,13 @@ public class LocalLiveSessionTests {
   public void MelanciaAsmrCutsForCommentsFollowsAndGifts() {
     var session = Connected("melancia-asmr", Rule("giftId", 7, "cuts", 4), Rule("giftId", 9, "enabled", false));
     Assert.Equal(1L, session.Apply(Event("comment", "c1"))["cuts"]);
+    Assert.Equal(0L, Last("local-live-event")["coins"]);
     Assert.Equal(5L, session.Apply(Event("live_cut", "f1", "source", "follow"))["cuts"]);
     Assert.Equal("unsupported", session.Apply(Event("live_cut", "x1", "source", "gift"))["reason"]);
     Assert.Equal(6L, session.Apply(Event("gift_received", "g1", "giftId", 5655, "count", 2, "unitCoins", 1))["cuts"]);
     Assert.Equal(8L, session.Apply(Event("gift_received", "g2", "giftId", 7, "count", 2, "unitCoins", 1))["cuts"]);
     Assert.Equal(20L, session.Apply(Event("gift_received", "g3", "giftId", 11, "count", 4, "unitCoins", 5))["cuts"]);
-    Assert.Equal(5L, Last("local-live-event")["unitCuts"]);
+    Assert.Equal(new object[] { 5L, 20L }, new[] { Last("local-live-event")["unitCuts"], Last("local-live-event")["coins"] });
     Assert.Equal("disabled", session.Apply(Event("gift_received", "g4", "giftId", 9))["reason"]);
     Assert.Equal(8L, Last("local-live-stats")["gifts"]);
   }

@@ -311,7 +311,7 @@ public sealed class LocalLiveSession
                     value = Math.Min(1000000000L, eventValue * count);
                     gifts += count; coins += unit * count; if (viewerKey.Length > 0) gifters.Add(viewerKey);
                 }
-                var eventData = Row("id", id, "source", type == "gift_received" ? "gift" : type, "gift", label, "giftId", giftId, "cuts", value, "coins", unit, "giftCount", count, "unitCuts", value / count, "viewer", Text(data, "viewer", 48), "viewerHandle", Text(data, "viewerHandle", 100), "viewerId", Text(data, "viewerId", 100), "time", ts > 0 ? ts : now);
+                var eventData = Row("id", id, "source", type == "gift_received" ? "gift" : type, "gift", label, "giftId", giftId, "cuts", value, "coins", type == "gift_received" ? unit * count : 0L, "giftCount", count, "unitCuts", value / count, "viewer", Text(data, "viewer", 48), "viewerHandle", Text(data, "viewerHandle", 100), "viewerId", Text(data, "viewerId", 100), "time", ts > 0 ? ts : now);
                 Stats(); publish(Row("action", "local-live-event", "data", eventData)); return Row("received", true, "effect", "cut", "cuts", value, "lastEvent", now);
             }
             // The remaining path, for benson-live, sends comments as messages and carries the
