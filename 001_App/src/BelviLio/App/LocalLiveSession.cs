@@ -258,13 +258,13 @@ public sealed class LocalLiveSession
                 // 3 give 10, and no coins gives 1.
                 var count = Math.Max(1, Math.Min(10000, Number(data, "count", 1))); var unit = Math.Max(1, Number(data, "unitCoins", Number(data, "coins", 0) / count)); var giftId = Number(data, "giftId");
                 gifts += count; coins += unit * count; if (viewerKey.Length > 0) gifters.Add(viewerKey); Stats();
-                var effect = ""; var target = ""; var rules = 0;
+                var effect = ""; var target = ""; var firedRules = 0;
                 // Every enabled rule matching the gift id fires, each publishing its own event;
                 // gift id 0 never matches.
                 if (slots is IEnumerable) foreach (var item in (IEnumerable)slots)
                 {
                     var row = item as Dictionary<string, object>; if (row == null) continue;
-                    if (row.TryGetValue("enabled", out var yes) && yes is bool && !(bool)yes) continue;
+                    if (row.TryGetValue("enabled", out var enabled) && enabled is bool && !(bool)enabled) continue;
                     if (Number(row, "giftId") != giftId || giftId == 0) continue;
                     var rawEffect = Text(row, "effect", 20); var side = Text(row, "side", 20);
                     // Rules with an unknown effect or side are skipped, and banana targets the
@@ -275,11 +275,11 @@ public sealed class LocalLiveSession
                     // The slot id suffix keeps the ids of events fired by one gift distinct, and
                     // amount is clamped to 1..20.
                     listedEvent["id"] = id + ":" + Text(row, "slotId", 40); listedEvent["giftId"] = giftId; listedEvent["gift"] = Text(data, "gift", 80); listedEvent["effect"] = effect; listedEvent["target"] = target; listedEvent["coins"] = unit * count; listedEvent["giftCount"] = count; listedEvent["amount"] = Math.Min(20, Math.Max(1, Number(row, "amount", 1)));
-                    publish(Row("action", "local-live-event", "data", listedEvent)); rules++;
+                    publish(Row("action", "local-live-event", "data", listedEvent)); firedRules++;
                 }
                 // The result reports the effect and target of the last rule that fired; the gift
                 // is still counted in the stats even without a rule.
-                return rules > 0 ? Row("received", true, "effect", effect, "target", target, "lastEvent", now) : Row("ignored", true, "reason", "no-rule");
+                return firedRules > 0 ? Row("received", true, "effect", effect, "target", target, "lastEvent", now) : Row("ignored", true, "reason", "no-rule");
             }
             if (Game == "melancia-asmr")
             {
@@ -301,7 +301,7 @@ public sealed class LocalLiveSession
                         {
                             // The first rule with this gift id decides, and a disabled one returns
                             // before the gift is added to the statistics.
-                            if (row.TryGetValue("enabled", out var yes) && yes is bool && !(bool)yes) return Row("ignored", true, "reason", "disabled");
+                            if (row.TryGetValue("enabled", out var enabled) && enabled is bool && !(bool)enabled) return Row("ignored", true, "reason", "disabled");
                             eventValue = Math.Max(1, Number(row, "cuts", eventValue));
                             break;
                         }
@@ -316,9 +316,9 @@ public sealed class LocalLiveSession
             }
             // The remaining path, for benson-live, sends comments as messages and carries the
             // viewer key so the host can link questions to viewers.
-            var eventRow2 = Row("id", id, "type", type == "gift_received" ? "gift" : (type == "comment" ? "message" : "follow"), "user", Text(data, "viewer", 48), "avatar", Text(data, "viewerAvatar", 2048), "message", Text(data, "message"), "real", true, "viewerKey", viewerKey, "eventTime", ts > 0 ? ts : now);
+            var bensonEvent = Row("id", id, "type", type == "gift_received" ? "gift" : (type == "comment" ? "message" : "follow"), "user", Text(data, "viewer", 48), "avatar", Text(data, "viewerAvatar", 2048), "message", Text(data, "message"), "real", true, "viewerKey", viewerKey, "eventTime", ts > 0 ? ts : now);
             // Removing the ticket means each boss gift grants a single priority comment.
-            if (type == "comment" && viewerKey.Length > 0 && questionTickets.Remove(viewerKey)) eventRow2["priorityQuestion"] = true;
+            if (type == "comment" && viewerKey.Length > 0 && questionTickets.Remove(viewerKey)) bensonEvent["priorityQuestion"] = true;
             if (type == "gift_received") {
                 var effect = ""; var giftId = Number(data, "giftId"); var count = Math.Max(1, Math.Min(10000, Number(data, "count", 1))); var unit = Math.Max(1, Number(data, "unitCoins", Number(data, "coins", 0) / count));
                 gifts += count; coins += unit * count;
@@ -326,24 +326,24 @@ public sealed class LocalLiveSession
                 if (slots is IEnumerable) foreach (var item in (IEnumerable)slots)
                     {
                         var row = item as Dictionary<string, object>; if (row == null) continue;
-                        if (row.TryGetValue("enabled", out var yes) && yes is bool && !(bool)yes) continue;
-                        var id2 = Number(row, "giftId");
+                        if (row.TryGetValue("enabled", out var enabled) && enabled is bool && !(bool)enabled) continue;
+                        var ruleGiftId = Number(row, "giftId");
                         // A rule with a positive gift id matches on the id; a rule with id 0
                         // matches on the gift name, ignoring case.
-                        if ((id2 > 0 && id2 == giftId) || (id2 == 0 && Text(row, "gift", 60).Length > 0 && string.Equals(Text(row, "gift", 60), Text(data, "gift", 60), StringComparison.OrdinalIgnoreCase))) { effect = Text(row, "effect", 30); break; }
+                        if ((ruleGiftId > 0 && ruleGiftId == giftId) || (ruleGiftId == 0 && Text(row, "gift", 60).Length > 0 && string.Equals(Text(row, "gift", 60), Text(data, "gift", 60), StringComparison.OrdinalIgnoreCase))) { effect = Text(row, "effect", 30); break; }
                     }
                 // Stats are published even for an unmapped gift because the counters above were
                 // already increased.
                 if (Array.IndexOf(Effects, effect) < 0) { Stats(); return Row("ignored", true, "reason", "no-rule"); }
                 // When ten tickets are pending, all are dropped except this viewer's and the event
                 // is flagged priorityReset.
-                if (effect == "boss" && viewerKey.Length > 0) { questionTickets.Add(viewerKey); if (questionTickets.Count >= 10) { questionTickets.Clear(); questionTickets.Add(viewerKey); eventRow2["priorityReset"] = true; } }
+                if (effect == "boss" && viewerKey.Length > 0) { questionTickets.Add(viewerKey); if (questionTickets.Count >= 10) { questionTickets.Clear(); questionTickets.Add(viewerKey); bensonEvent["priorityReset"] = true; } }
                 // reaction takes the next value of a counter that restarts at 0 on each connect.
-                eventRow2["gift"] = effect; eventRow2["giftId"] = giftId; eventRow2["giftName"] = Text(data, "gift", 80); eventRow2["unitCoins"] = unit; eventRow2["coins"] = unit * count; eventRow2["count"] = count; eventRow2["reaction"] = rotation++;
+                bensonEvent["gift"] = effect; bensonEvent["giftId"] = giftId; bensonEvent["giftName"] = Text(data, "gift", 80); bensonEvent["unitCoins"] = unit; bensonEvent["coins"] = unit * count; bensonEvent["count"] = count; bensonEvent["reaction"] = rotation++;
             }
             // Events without a viewer name are shown as visitante.
-            if (Convert.ToString(eventRow2["user"]).Length == 0) eventRow2["user"] = "visitante";
-            Stats(); publish(Row("action", "local-live-event", "data", eventRow2)); return Row("received", true, "effect", type == "gift_received" ? eventRow2["gift"] : type, "lastEvent", now);
+            if (Convert.ToString(bensonEvent["user"]).Length == 0) bensonEvent["user"] = "visitante";
+            Stats(); publish(Row("action", "local-live-event", "data", bensonEvent)); return Row("received", true, "effect", type == "gift_received" ? bensonEvent["gift"] : type, "lastEvent", now);
         }
     }
     /// <summary>
