@@ -68,12 +68,12 @@ public sealed class NameVoiceService
     if(string.IsNullOrWhiteSpace(input)||input.Length>180||Regex.IsMatch(input,@"[\p{Cc}<>]")) throw new ArgumentException("Resposta inválida.");
     return GetSpeechAsync(character,input.Trim(),"priority",cancellation);
   }
-  private async Task<byte[]> GetSpeechAsync(string character,string name,string purpose,CancellationToken cancellation)
+  private async Task<byte[]> GetSpeechAsync(string character,string text,string purpose,CancellationToken cancellation)
   {
     string voice; if(!Voices.TryGetValue(character??"",out voice)) throw new ArgumentException("Personagem inválido.");
     // Purpose is hashed so the same text as name and as answer gets separate files, while
     // lowercasing makes "Ana" and "ana" share one.
-    string id; using(var sha=SHA256.Create()) id=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(voice+"\n"+purpose+"\n"+name.ToLowerInvariant()))).Replace("-","").ToLowerInvariant();
+    string id; using(var sha=SHA256.Create()) id=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(voice+"\n"+purpose+"\n"+text.ToLowerInvariant()))).Replace("-","").ToLowerInvariant();
     string file=Path.Combine(cache,id+".mp3");
     // Waits at most three seconds for the slot and then fails instead of queuing indefinitely.
     if(!await gate.WaitAsync(TimeSpan.FromSeconds(3),cancellation)) throw new TimeoutException("Fila de nomes ocupada.");
@@ -91,7 +91,7 @@ public sealed class NameVoiceService
       using(var request=new HttpRequestMessage(HttpMethod.Post,"https://api.fish.audio/v1/tts"))
       {
         request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",credential); request.Headers.Add("model",FreeModel);
-        request.Content=new StringContent(new JavaScriptSerializer().Serialize(new{text=name,reference_id=voice,format="mp3",language="pt-BR",latency="balanced"}),Encoding.UTF8,"application/json");
+        request.Content=new StringContent(new JavaScriptSerializer().Serialize(new{text=text,reference_id=voice,format="mp3",language="pt-BR",latency="balanced"}),Encoding.UTF8,"application/json");
         // ResponseHeadersRead allows status and content type to be checked before the body is
         // downloaded.
         using(HttpResponseMessage response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,cancellation))
